@@ -6,6 +6,9 @@ using System.Threading;
 
 namespace TalveVia
 {
+    /// <summary>Bytes done of the whole MSI, its size, and what is happening now.</summary>
+    public delegate void DownloadProgress(long done, long total, string status);
+
     /// <summary>
     /// Downloads the split MSI from the release's part URLs, using byte ranges to resume. Each
     /// finished part is checked against its SHA-256. The parts are then joined back into one MSI,

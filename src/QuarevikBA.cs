@@ -8,8 +8,15 @@ using System.Windows.Threading;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
+// BootstrapperCore's factory creates the application named here, in the assembly that
+// BootstrapperCore.config names.
+[assembly: BootstrapperApplication(typeof(TalveVia.QuarevikBA))]
+
 namespace TalveVia
 {
+    /// <summary>What detection found, and so which pages the window offers.</summary>
+    public enum Mode { Install, Update, Same, Newer, Uninstall }
+
     /// <summary>
     /// The custom bootstrapper application: one setup window for first installs, updates,
     /// reinstalls and removal.

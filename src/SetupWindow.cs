@@ -18,6 +18,9 @@ using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace TalveVia
 {
+    /// <summary>The steps of an operation, in the order they happen: OnStage counts earlier members as done.</summary>
+    public enum Stage { Preparing, Downloading, Verifying, Installing, Registering, Shortcuts, Final }
+
     public class SetupWindow : Window
     {
         readonly QuarevikBA ba;
@@ -814,9 +817,10 @@ namespace TalveVia
             if (ba.Mode != Mode.Newer)
             {
                 var retry = PrimaryButton("Try again");
-                // A retry from Same mode goes back to the repair/uninstall choice. Every other
-                // mode reruns the system check. Newer mode offers no retry at all.
-                retry.Click += (s, e) => { if (ba.Mode == Mode.Same) ShowMaintenance(); else ShowChecks(); };
+                // A retry from Same mode goes back to the repair/uninstall choice, and one from
+                // Uninstall mode to the removal question, whose check page would install. Every
+                // other mode reruns the system check. Newer mode offers no retry at all.
+                retry.Click += (s, e) => { if (ba.Mode == Mode.Same) ShowMaintenance(); else if (ba.Mode == Mode.Uninstall) ShowUninstall(); else ShowChecks(); };
                 nav.Children.Add(retry);
             }
             page.Children.Add(nav);
