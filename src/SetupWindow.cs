@@ -818,8 +818,8 @@ namespace TalveVia
             {
                 var retry = PrimaryButton("Try again");
                 // A retry from Same mode goes back to the repair/uninstall choice, and one from
-                // Uninstall mode to the removal question, whose check page would install. Every
-                // other mode reruns the system check. Newer mode offers no retry at all.
+                // Uninstall mode to the removal question, since the system check ends in Install.
+                // Every other mode reruns the system check. Newer mode offers no retry at all.
                 retry.Click += (s, e) => { if (ba.Mode == Mode.Same) ShowMaintenance(); else if (ba.Mode == Mode.Uninstall) ShowUninstall(); else ShowChecks(); };
                 nav.Children.Add(retry);
             }
