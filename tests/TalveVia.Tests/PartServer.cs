@@ -22,14 +22,20 @@ namespace TalveVia.Tests
 
         public PartServer()
         {
+            BaseUrl = "http://127.0.0.1:" + FreePort() + "/";
+            listener.Prefixes.Add(BaseUrl);
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        /// <summary>A port on 127.0.0.1 that nothing listens on now.</summary>
+        public static int FreePort()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            BaseUrl = "http://127.0.0.1:" + port + "/";
-            listener.Prefixes.Add(BaseUrl);
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            return port;
         }
 
         public string Add(string name, byte[] data)

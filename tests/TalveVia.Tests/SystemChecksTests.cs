@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace TalveVia.Tests
@@ -64,11 +62,7 @@ namespace TalveVia.Tests
                 Assert.Equal(CheckStatus.Attention, SystemChecks.Connection(release, false).Status);
             }
 
-            var closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
-            closed.Stop();
-            var gone = new ReleaseInfo { Parts = new List<ReleasePart> { new ReleasePart { Url = "http://127.0.0.1:" + port + "/part0" } } };
+            var gone = new ReleaseInfo { Parts = new List<ReleasePart> { new ReleasePart { Url = "http://127.0.0.1:" + PartServer.FreePort() + "/part0" } } };
             var result = SystemChecks.Connection(gone, false);
             Assert.Equal(CheckStatus.Attention, result.Status);
             Assert.False(string.IsNullOrEmpty(result.Detail));
