@@ -161,7 +161,9 @@ namespace TalveVia
             request.Timeout = TimeoutMs;
             request.ReadWriteTimeout = TimeoutMs;
             request.UserAgent = "TalveVia/" + release.Version;
-            request.AllowAutoRedirect = false;
+            // Download hosts commonly answer with a redirect to where the part really is. The
+            // range below goes along with it.
+            request.AllowAutoRedirect = true;
             // This requests bytes from `existing` to the end, for example "Range: bytes=5000-".
             if (existing > 0) request.AddRange(existing);
             using (var response = (HttpWebResponse)request.GetResponse())

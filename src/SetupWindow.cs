@@ -473,6 +473,9 @@ namespace TalveVia
 
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
+                        // The user may have left this page while the checks ran. Their results
+                        // then belong to no page, and must not start an install in express mode.
+                        if (root.Parent != content) return;
                         checks = results;
                         list.Children.Clear();
                         bool blocked = false, attention = false;
@@ -547,7 +550,9 @@ namespace TalveVia
                 Background = Brand.B(Brand.Surface, 0.92), BorderBrush = Brand.B(Brand.Border), BorderThickness = new Thickness(1),
                 Child = inner, Cursor = Cursors.Hand
             };
-            row.MouseLeftButtonUp += (s, e) =>
+            // The row toggles on the press: a press that reached the window would start DragMove,
+            // which captures the mouse and swallows the release.
+            row.MouseLeftButtonDown += (s, e) =>
             {
                 // Rows with no detail and no fix don't toggle, so clicking them never opens an
                 // empty panel.

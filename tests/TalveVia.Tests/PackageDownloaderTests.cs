@@ -63,6 +63,20 @@ namespace TalveVia.Tests
         }
 
         [Fact]
+        public void PartBehindARedirectIsFollowedWithItsRange()
+        {
+            var msi = PartServer.RandomBytes(50000, 8);
+            var release = server.Release(msi, 50000);
+            release.Parts[0].Url = server.Moved("latest/part0", release.Parts[0].Url);
+            File.WriteAllBytes(PartFile(release, 0), msi.Take(20000).ToArray());
+
+            var path = Downloader(release).Download((done, total, status) => { });
+
+            Assert.Equal(new[] { "bytes=20000-", "bytes=20000-" }, server.Ranges);
+            Assert.Equal(msi, File.ReadAllBytes(path));
+        }
+
+        [Fact]
         public void PartThatFailsItsHashFailsAfterTheRetries()
         {
             var msi = PartServer.RandomBytes(5000, 3);

@@ -10,12 +10,14 @@ namespace TalveVia.Tests
 {
     /// <summary>
     /// Serves byte arrays over HTTP on 127.0.0.1 at a free port, answering "Range: bytes=N-" with
-    /// 206 unless IgnoreRange is set, and records the Range header of every request.
+    /// 206 unless IgnoreRange is set, and records the Range header of every request. A name added
+    /// with Moved answers 302 to another URL, as release download hosts do.
     /// </summary>
     sealed class PartServer : IDisposable
     {
         readonly HttpListener listener = new HttpListener();
         readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
+        readonly Dictionary<string, string> moved = new Dictionary<string, string>();
         public readonly List<string> Ranges = new List<string>();
         public volatile bool IgnoreRange;
         public readonly string BaseUrl;
@@ -44,6 +46,12 @@ namespace TalveVia.Tests
             return BaseUrl + name;
         }
 
+        public string Moved(string name, string target)
+        {
+            lock (files) moved["/" + name] = target;
+            return BaseUrl + name;
+        }
+
         void Serve()
         {
             while (listener.IsListening)
@@ -54,10 +62,16 @@ namespace TalveVia.Tests
                 var range = context.Request.Headers["Range"];
                 lock (Ranges) Ranges.Add(range);
                 byte[] data;
-                lock (files) files.TryGetValue(context.Request.Url.AbsolutePath, out data);
+                string target;
+                lock (files)
+                {
+                    files.TryGetValue(context.Request.Url.AbsolutePath, out data);
+                    moved.TryGetValue(context.Request.Url.AbsolutePath, out target);
+                }
                 var response = context.Response;
                 try
                 {
+                    if (target != null) { response.StatusCode = 302; response.RedirectLocation = target; continue; }
                     if (data == null) { response.StatusCode = 404; continue; }
                     long from = 0;
                     if (range != null && !IgnoreRange && range.StartsWith("bytes="))

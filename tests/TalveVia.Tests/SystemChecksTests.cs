@@ -58,6 +58,9 @@ namespace TalveVia.Tests
                 Assert.Equal(CheckStatus.Ready, SystemChecks.Connection(release, false).Status);
                 Assert.Equal(new string[] { null }, server.Ranges);
 
+                release.Parts[0].Url = server.Moved("latest/part0", release.Parts[0].Url);
+                Assert.Equal(CheckStatus.Ready, SystemChecks.Connection(release, false).Status);
+
                 release.Parts[0].Url = server.BaseUrl + "missing";
                 Assert.Equal(CheckStatus.Attention, SystemChecks.Connection(release, false).Status);
             }
