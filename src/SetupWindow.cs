@@ -340,7 +340,7 @@ namespace TalveVia
                 string problem = SystemChecks.FolderProblem(path);
                 long free = SystemChecks.FreeBytes(path);
                 if (problem != null) { folderNote.Text = problem; folderNote.Foreground = Brand.B(Brand.Danger); }
-                else if (free >= 0 && free < 629145600L) { folderNote.Text = "Only " + SystemChecks.Mb(free) + " free on that drive; about " + SystemChecks.Mb(629145600L) + " is needed."; folderNote.Foreground = Brand.B(Brand.Danger); }
+                else if (free >= 0 && free < SystemChecks.SpaceNeeded) { folderNote.Text = "Only " + SystemChecks.Mb(free) + " free on that drive; about " + SystemChecks.Mb(SystemChecks.SpaceNeeded) + " is needed."; folderNote.Foreground = Brand.B(Brand.Danger); }
                 else { folderNote.Text = (free >= 0 ? SystemChecks.Mb(free) + " free. " : "") + "Quarevik itself takes about 180 MB here."; folderNote.Foreground = Brand.B(Brand.Muted); }
             };
             // Updates keep the existing folder, so the box and Browse are disabled and no
