@@ -350,7 +350,7 @@ namespace TalveVia
             CancelRequested = false;
             resolveAttempts = 0;
             // Keep planning off the UI thread; the window stays live for cancel and for the outcome.
-            ThreadPool.QueueUserWorkItem(new WaitCallback(_ =>
+            ThreadPool.QueueUserWorkItem(_ =>
             {
                 // Waits for the launcher that started the setup before closing any other copy
                 // running from the install folder.
@@ -359,7 +359,7 @@ namespace TalveVia
                 CloseRunningLauncher();
                 Log("Planning " + action + " into " + InstallFolder);
                 Engine.Plan(action);
-            }));
+            });
         }
 
         void WaitForLauncher()
@@ -393,7 +393,7 @@ namespace TalveVia
             }
         }
 
-        void OnResolveSource(object sender, Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ResolveSourceEventArgs e)
+        void OnResolveSource(object sender, ResolveSourceEventArgs e)
         {
             Log("Burn needs the source for " + e.PackageOrContainerId + "/" + e.PayloadId +
                 " (looked in " + e.LocalSource + ")");
@@ -401,7 +401,7 @@ namespace TalveVia
             // third request abort.
             if (e.PackageOrContainerId != MsiPackageId || Release == null || ++resolveAttempts > 2)
             {
-                e.Result = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Abort;
+                e.Result = Result.Abort;
                 Ui(w => w.OnErrorText("The Quarevik package couldn't be found or downloaded."));
                 return;
             }
@@ -428,17 +428,17 @@ namespace TalveVia
                 }
                 Engine.SetLocalSource(e.PackageOrContainerId, e.PayloadId, downloadedMsi);
                 // Retry makes Burn load the payload again from the local source set just above.
-                e.Result = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Retry;
+                e.Result = Result.Retry;
             }
             catch (OperationCanceledException)
             {
-                e.Result = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Cancel;
+                e.Result = Result.Cancel;
             }
             catch (Exception ex)
             {
                 Log("Download failed: " + ex.Message);
                 Ui(w => w.OnErrorText(ex.Message));
-                e.Result = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Abort;
+                e.Result = Result.Abort;
             }
         }
 
