@@ -257,12 +257,12 @@ namespace TalveVia
             content.Children.Add(page);
             // The new page fades in over 220 ms and slides up 10 px over 260 ms. Each page gets a
             // fresh transform, so animations never stack.
-            var a = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
-            var s = new DoubleAnimation(10, 0, TimeSpan.FromMilliseconds(260)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
-            var tl = new TranslateTransform();
-            page.RenderTransform = tl;
-            page.BeginAnimation(OpacityProperty, a);
-            tl.BeginAnimation(TranslateTransform.YProperty, s);
+            var fade = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
+            var slide = new DoubleAnimation(10, 0, TimeSpan.FromMilliseconds(260)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
+            var shift = new TranslateTransform();
+            page.RenderTransform = shift;
+            page.BeginAnimation(OpacityProperty, fade);
+            shift.BeginAnimation(TranslateTransform.YProperty, slide);
         }
 
         public void OnDetected(int status)
@@ -923,15 +923,14 @@ namespace TalveVia
         static UIElement Fact(string text)
         {
             var panel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
-            panel.Children.Add(new System.Windows.Shapes.Rectangle { Width = 7, Height = 7, Fill = Brand.B(Brand.MossLight), Margin = new Thickness(2, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center });
+            panel.Children.Add(new Rectangle { Width = 7, Height = 7, Fill = Brand.B(Brand.MossLight), Margin = new Thickness(2, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center });
             panel.Children.Add(new TextBlock { Text = text, FontSize = 13.5, Foreground = Brand.B(Brand.Sage) });
             return panel;
         }
 
         static CheckBox Check(string text, bool on)
         {
-            var cb = new CheckBox { Content = text, IsChecked = on, Foreground = Brand.B(Brand.Bone), FontSize = 14, Margin = new Thickness(0, 6, 0, 0), Cursor = Cursors.Hand };
-            return cb;
+            return new CheckBox { Content = text, IsChecked = on, Foreground = Brand.B(Brand.Bone), FontSize = 14, Margin = new Thickness(0, 6, 0, 0), Cursor = Cursors.Hand };
         }
 
         static WrapPanel NavRow()
