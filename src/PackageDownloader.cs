@@ -171,7 +171,7 @@ namespace TalveVia
                 // Only a 206 reply means the server honoured the range. Any other reply falls
                 // through to the full-download branch.
                 bool resuming = existing > 0 && response.StatusCode == HttpStatusCode.PartialContent;
-                if (existing > 0 && resuming)
+                if (resuming)
                 {
                     var range = response.Headers["Content-Range"] ?? "";
                     // The returned range must begin exactly where the file ends. Otherwise the
