@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -10,16 +11,15 @@ namespace TalveVia.Tests
 
         static ReleaseInfo Valid()
         {
-            var release = new ReleaseInfo
+            return new ReleaseInfo
             {
                 Version = "1.2.3", MsiName = "Quarevik Client.msi", MsiSha256 = Hash, MsiSize = 100,
-                Parts = new System.Collections.Generic.List<ReleasePart>
+                Parts = new List<ReleasePart>
                 {
                     new ReleasePart { Url = "https://client-packages.example/1.2.3/a", Sha256 = Hash, Size = 40 },
                     new ReleasePart { Url = "https://CLIENT-PACKAGES.example/1.2.3/b", Sha256 = Hash, Size = 60 }
                 }
             };
-            return release;
         }
 
         [Fact]

@@ -39,9 +39,9 @@ namespace TalveVia.Tests
                 long free = SystemChecks.FreeBytes(folder);
                 Assert.True(free > 0);
                 var space = SystemChecks.Space(folder);
-                Assert.Equal(free >= 629145600L ? CheckStatus.Ready : CheckStatus.Unsupported, space.Status);
+                Assert.Equal(free >= SystemChecks.SpaceNeeded ? CheckStatus.Ready : CheckStatus.Unsupported, space.Status);
                 Assert.Contains(SystemChecks.Mb(free), space.Summary);
-                Assert.Equal("600 MB", SystemChecks.Mb(629145600L));
+                Assert.Equal("600 MB", SystemChecks.Mb(SystemChecks.SpaceNeeded));
             }
             finally { Directory.Delete(Path.GetDirectoryName(folder), true); }
         }
